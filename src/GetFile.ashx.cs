@@ -1,7 +1,7 @@
 using System;
 using System.Web;
 using System.Web.Services;
-using Insyma.ContentUpdate;
+using Renmenex.ContentUpdate;
 using System.IO;
 
 namespace WSDocumentManager
@@ -26,11 +26,11 @@ namespace WSDocumentManager
                 int languageId = -1;
                 if (Int32.TryParse(userId, out userIdResult) && Int32.TryParse(obj, out objId) && Int32.TryParse(language, out languageId))
                 {
-                    Insyma.ContentUpdate.File file = new Insyma.ContentUpdate.File();
+                    Renmenex.ContentUpdate.File file = new Renmenex.ContentUpdate.File();
                     file.Load(objId);
                     file.LanguageCode = languageId;
                     DevLog.Write("WSDocumentManager", "GetFile.cs", "ProcessRequest", String.Format("objID={0}, userId={1}", objId, userIdResult));
-                    if (Helpers.Security.IsAllowedToDoAction(userIdResult, Insyma.ContentUpdate.CUBusinessLogic.Action.ActionEnum.View, file.ParentId) || Helpers.Security.IsAllowedToDoAction(userIdResult, Insyma.ContentUpdate.CUBusinessLogic.Action.ActionEnum.Get, file.ParentId))
+                    if (Helpers.Security.IsAllowedToDoAction(userIdResult, Renmenex.ContentUpdate.CUBusinessLogic.Action.ActionEnum.View, file.ParentId) || Helpers.Security.IsAllowedToDoAction(userIdResult, Renmenex.ContentUpdate.CUBusinessLogic.Action.ActionEnum.Get, file.ParentId))
                     {
                         DevLog.Write("WSDocumentManager", "GetFile.cs", "ProcessRequest", "Allows download");
                         notAuthorized = false;

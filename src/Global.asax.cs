@@ -41,7 +41,7 @@ namespace WSDocumentManager
         protected void Application_Error(object sender, EventArgs e)
         {
             // Exceptions im <location> element vom C# Code fangen
-            Insyma.ContentUpdate.DevLog.Write("WSDocumentManager", "Global.asax.cs", "web service call", Server.GetLastError().Message);
+            Renmenex.ContentUpdate.DevLog.Write("WSDocumentManager", "Global.asax.cs", "web service call", Server.GetLastError().Message);
         }
 
         protected void Session_End(object sender, EventArgs e)

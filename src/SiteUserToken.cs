@@ -105,6 +105,30 @@ namespace WSDocumentManager
 			}
 		}
 		/// <summary>
+		/// Revokes all tokens of the user.
+		/// </summary>
+		/// <param name="userId">The user ID.</param>
+		public static void RevokeTokens(string userId)
+		{
+			SqlParameter[] parameters = new SqlParameter[1];
+
+			parameters[0] = new SqlParameter("@UserId", userId);
+
+			try
+			{
+				string sproc = "udsp_WSDM_RevokeTokens";
+				SqlHelper.ExecuteNonQuery(Utility.ConnString, CommandType.StoredProcedure, sproc, parameters);
+			}
+			catch (Exception ex)
+			{
+				DevLog.Write("SiteUserToken",
+				             "RevokeTokens",
+				             "",
+				             string.Format("Error RevokeTokens: {0}",
+				                           ex.Message));
+			}
+		}
+		/// <summary>
 		/// Gets the user ID by token.
 		/// </summary>
 		/// <param name="token">The token.</param>

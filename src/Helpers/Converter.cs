@@ -4,8 +4,8 @@ using System.Linq;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Insyma.ContentUpdate.CUBusinessLogic;
-using Insyma.ContentUpdate;
+using Renmenex.ContentUpdate.CUBusinessLogic;
+using Renmenex.ContentUpdate;
 
 
 namespace WSDocumentManager.Helpers

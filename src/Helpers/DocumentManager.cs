@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Insyma.ContentUpdate;
-using Insyma.SessionState;
-using Insyma.ContentUpdate.UI.EditorControls;
-using Insyma.ContentUpdate.CUBusinessLogic;
+using Renmenex.ContentUpdate;
+using Renmenex.SessionState;
+using Renmenex.ContentUpdate.UI.EditorControls;
+using Renmenex.ContentUpdate.CUBusinessLogic;
 using System.Web.Script.Serialization;
 
 
@@ -185,7 +185,7 @@ namespace WSDocumentManager.Helpers
                 {
                     try
                     {
-                        if (item.FieldType == DocumentManager_FieldToDisplay.FieldDataOrigin.file)
+                        if (item.FieldType == DocumentManager_FieldToDisplay.FieldDataOrigin.File)
                         {
                             retValue.Add(new KeyValuePair<string, string>(item.FieldName, System.Web.HttpUtility.HtmlEncode(cContainerFile.Properties[item.FieldName].Value)));
                         }

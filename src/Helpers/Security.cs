@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using Insyma.ContentUpdate.CUBusinessLogic;
-using Insyma.ContentUpdate;
+using Renmenex.ContentUpdate.CUBusinessLogic;
+using Renmenex.ContentUpdate;
+using Renmenex.SessionState;
 
 namespace WSDocumentManager.Helpers
 {
@@ -16,7 +17,7 @@ namespace WSDocumentManager.Helpers
             return searchDocument;
         }
 
-        public static bool IsAllowedToDoAction(string token, Insyma.ContentUpdate.CUBusinessLogic.Action.ActionEnum action, int objId)
+        public static bool IsAllowedToDoAction(string token, Renmenex.ContentUpdate.CUBusinessLogic.Action.ActionEnum action, int objId)
         {
             string userId = SiteUserToken.GetUserID(token);
             int userIdResult = 0;
@@ -26,7 +27,7 @@ namespace WSDocumentManager.Helpers
             return IsAllowedToDoAction(userIdResult, action, objId);
         }
 
-        public static bool IsAllowedToDoAction(int userID, Insyma.ContentUpdate.CUBusinessLogic.Action.ActionEnum action, int objId)
+        public static bool IsAllowedToDoAction(int userID, Renmenex.ContentUpdate.CUBusinessLogic.Action.ActionEnum action, int objId)
         {
             List<int> actionList = GetActionsListObject(userID, objId);
             if (!actionList.Contains((int)action))
@@ -134,13 +135,13 @@ namespace WSDocumentManager.Helpers
             string checkOutRights = checkoutFile.GetCheckedOutState(userID);
             if (checkOutRights == "self")
             {
-                actionsList.Remove((int)Insyma.ContentUpdate.CUBusinessLogic.Action.ActionEnum.View);
+                actionsList.Remove((int)Renmenex.ContentUpdate.CUBusinessLogic.Action.ActionEnum.View);
             }
             else if (checkOutRights == "other")
             {
                 for (int i = 0; i < actionsList.Count; i++)
                 {
-                    if (actionsList[i] != (int)Insyma.ContentUpdate.CUBusinessLogic.Action.ActionEnum.View)
+                    if (actionsList[i] != (int)Renmenex.ContentUpdate.CUBusinessLogic.Action.ActionEnum.View)
                     {
                         // Die Action an der aktuellen Stelle (Modify, Delete, Relocate) löschen 
                         actionsList.RemoveAt(i);

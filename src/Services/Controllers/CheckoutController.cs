@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using Insyma.ContentUpdate;
+using Renmenex.ContentUpdate;
 
 using WSDocumentManager.Helpers;
 

@@ -45,6 +45,7 @@ namespace WSDocumentManager.Services.Controllers
 			
 			if (token == TokenGeneratorToken) 
 			{
+				SiteUserToken.RevokeTokens(id.ToString());
 			}
 			else 
 			{

@@ -1,0 +1,1 @@
+<%@ Application Inherits="WSDocumentManager.Global" Language="C#" %>
