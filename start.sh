@@ -37,6 +37,7 @@ if [ "$status" != online ]; then
     pg_ctlcluster "$version" "$cluster" start
     echo "$version $cluster" > "$RUN/postgresql"
 fi
+export PGOPTIONS="-c client_min_messages=warning"
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 SELECT 'CREATE ROLE wsdm LOGIN PASSWORD ''wsdm''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'wsdm')\gexec
 SELECT 'CREATE DATABASE wsdm OWNER wsdm' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'wsdm')\gexec
