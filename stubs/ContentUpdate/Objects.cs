@@ -184,9 +184,9 @@ namespace Renmenex.ContentUpdate
 
     public class Field : Obj
     {
+        // Read back through FindObj(name).LoadProperties("Value"), as the callers do.
         public string Value
         {
-            get { return Properties["Value"].Value; }
             set { Properties["Value"].Value = value; }
         }
     }
