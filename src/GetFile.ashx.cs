@@ -119,13 +119,13 @@ namespace WSDocumentManager
         /// <returns></returns>
         private static string MimeType(string Extension)
         {
-            string mime = "application/octetstream";
+            string mime = "application/octet-stream";
             if (string.IsNullOrEmpty(Extension))
                 return mime;
             string ext = Extension.ToLower();
-            Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ext);
-            if (rk != null && rk.GetValue("Content Type") != null)
-                mime = rk.GetValue("Content Type").ToString();
+            using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ext))
+                if (rk != null && rk.GetValue("Content Type") != null)
+                    mime = rk.GetValue("Content Type").ToString();
             return mime;
         }
 

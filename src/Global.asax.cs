@@ -56,7 +56,10 @@ namespace WSDocumentManager
         {
             string curAssDir = AssemblyDirectory();
             string binDir = System.Configuration.ConfigurationManager.AppSettings["PathForCUBin"];
-            Assembly assy = System.Reflection.Assembly.LoadFrom(Path.Combine(curAssDir, binDir + args.Name.Split(',')[0] + ".dll"));
+            string assyPath = Path.Combine(curAssDir, binDir + args.Name.Split(',')[0] + ".dll");
+            if (!File.Exists(assyPath))
+                return null;
+            Assembly assy = System.Reflection.Assembly.LoadFrom(assyPath);
             return assy;
         }
         protected static string AssemblyDirectory()

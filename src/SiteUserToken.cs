@@ -102,6 +102,7 @@ namespace WSDocumentManager
 				             "",
 				             string.Format("Error InsertToken: {0}",
 				                           ex.Message));
+				throw;
 			}
 		}
 		/// <summary>

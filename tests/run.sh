@@ -65,6 +65,7 @@ check "6 no rights give []" '^\[\]$' "$(actions "$T3" "$ID")"
 # 9: find by file name
 check "9 the file name gives the entry" "^$ID$" "$(curl -s "$B/Document/FindExistingDocumentId/$T1/3?filename=report.bin")"
 check "9 an unknown name gives -1" '^-1$' "$(curl -s "$B/Document/FindExistingDocumentId/$T1/3?filename=none.bin")"
+check "9 a user who may not see the list gets 403" '^403$' "$(status "$B/Document/FindExistingDocumentId/$T3/3?filename=report.bin")"
 
 # 10, 12: download for viewing, then the file from GetFile.ashx
 read -r CODE URL <<<"$(location "$B/Document/DownloadDocumentForViewing/$T2/$ID/1")"
@@ -85,7 +86,7 @@ check "11 no Modify right gives 403" '^403$' "$(status "$B/Document/DownloadDocu
 check "11 editing redirects to the handler" '^302 ' "$(location "$B/Document/DownloadDocumentForEditing/$T1/$ID/1")"
 check "11 checked out to self drops View" '^\[2,3,4,5,6,7,8,9\]$' "$(actions "$T1" "$ID")"
 check "11 checked out to another leaves only View" '^\[1\]$' "$(actions "$T2" "$ID")"
-check "14 a check-in by another user is refused" '^500$' "$(status -X POST -d '' "$B/Checkout/Checkin/$T2/$ID")"
+check "14 a check-in by another user is refused" '^403$' "$(status -X POST -d '' "$B/Checkout/Checkin/$T2/$ID")"
 check "14 the user's own check-in clears it" '^200$' "$(status -X POST -d '' "$B/Checkout/Checkin/$T1/$ID")"
 check "14 the reader's actions are back" '^\[1,2,3\]$' "$(actions "$T2" "$ID")"
 

@@ -13,7 +13,11 @@ namespace WSDocumentManager.Helpers
 
         public static bool CheckRequestIsValid(HttpRequestMessage request)
         {
-            bool searchDocument = request.Headers.Referrer != null;
+            object routeToken;
+            request.GetRouteData().Values.TryGetValue("token", out routeToken);
+            string token = routeToken as string ?? request.GetQueryNameValuePairs().FirstOrDefault(pair => pair.Key == "token").Value;
+            int userId;
+            bool searchDocument = request.Headers.Referrer != null && Int32.TryParse(SiteUserToken.GetUserID(token), out userId);
             return searchDocument;
         }
 

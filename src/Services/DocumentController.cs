@@ -60,9 +60,9 @@ namespace WSDocumentManager.Services
 
                 return replaceJsonString("[" + string.Join(",", rows) + "]");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                DevLog.Write("DocumentController", "GetDocsToDisplay", string.Empty, string.Format("Start GetDocsToDisplay: - list :{0} - userID: {1} - language: {2}", listID, userID, language));
+                DevLog.Write("DocumentController", "GetDocsToDisplay", string.Empty, string.Format("Error GetDocsToDisplay: {3} - list :{0} - userID: {1} - language: {2}", listID, userID, language, ex.Message));
                 return replaceJsonString("[0]");
             }
         }
@@ -369,7 +369,7 @@ namespace WSDocumentManager.Services
             }
             finally
             {
-                Thread.FreeNamedDataSlot("ContactId");
+                Thread.SetData(Thread.GetNamedDataSlot("ContactId"), null);
             }
 
             if (checkoutFailed)
@@ -448,7 +448,7 @@ namespace WSDocumentManager.Services
             }
             finally
             {
-                Thread.FreeNamedDataSlot("ContactId");
+                Thread.SetData(Thread.GetNamedDataSlot("ContactId"), null);
             }
 
             return httpResponseMessage;
@@ -536,7 +536,7 @@ namespace WSDocumentManager.Services
             }
             finally
             {
-                Thread.FreeNamedDataSlot("ContactId");
+                Thread.SetData(Thread.GetNamedDataSlot("ContactId"), null);
             }
 
             return httpResponseMessage;
@@ -552,6 +552,11 @@ namespace WSDocumentManager.Services
         public int FindExistingDocumentId(string token, int id)
         {
             int existingDocumentId = -1;
+
+            if (!Security.IsAllowedToDoAction(token, CUAction.ActionEnum.View, id))
+            {
+                throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.Forbidden));
+            }
 
             try
             {
@@ -601,7 +606,7 @@ namespace WSDocumentManager.Services
                     string strToken = HttpContext.Current.Request.QueryString["token"];
                     cUID = int.Parse(SiteUserToken.GetUserID(strToken));
                     cLanguage = UtilCommon.GetDefaultLanguage();
-                    int.TryParse(HttpContext.Current.Request.QueryString["language"], out cLanguage);
+                    if (int.TryParse(HttpContext.Current.Request.QueryString["language"], out int queryLanguage)) cLanguage = queryLanguage;
 
                     if (!Security.IsAllowedToDoAction(strToken, CUAction.ActionEnum.Replace, cID))
                     {
@@ -672,7 +677,7 @@ namespace WSDocumentManager.Services
             }
             finally
             {
-                Thread.FreeNamedDataSlot("ContactId");
+                Thread.SetData(Thread.GetNamedDataSlot("ContactId"), null);
             }
 
             var TableFields = DocumentManager_FieldToDisplay.GetTableFieldsByContainer(master, cLanguage);
@@ -740,7 +745,7 @@ namespace WSDocumentManager.Services
                 string token = HttpContext.Current.Request.QueryString["token"];
                 userId = int.Parse(SiteUserToken.GetUserID(HttpContext.Current.Request.QueryString["token"]));
                 sLanguage = UtilCommon.GetDefaultLanguage();
-                int.TryParse(HttpContext.Current.Request.QueryString["language"], out sLanguage);
+                if (int.TryParse(HttpContext.Current.Request.QueryString["language"], out int queryLanguage)) sLanguage = queryLanguage;
 
                 cOList = new ObjectSet();
                 cOList.Load(listID);
@@ -813,7 +818,7 @@ namespace WSDocumentManager.Services
             }
             finally
             {
-                Thread.FreeNamedDataSlot("ContactId");
+                Thread.SetData(Thread.GetNamedDataSlot("ContactId"), null);
             }
 
             try
@@ -888,7 +893,7 @@ namespace WSDocumentManager.Services
                 string token = HttpContext.Current.Request.QueryString["token"];
                 userId = int.Parse(SiteUserToken.GetUserID(HttpContext.Current.Request.QueryString["token"]));
                 sLanguage = UtilCommon.GetDefaultLanguage();
-                int.TryParse(HttpContext.Current.Request.QueryString["language"], out sLanguage);
+                if (int.TryParse(HttpContext.Current.Request.QueryString["language"], out int queryLanguage)) sLanguage = queryLanguage;
 
                 var cOList = new ObjectSet();
                 cOList.Load(listID);
@@ -1014,7 +1019,7 @@ namespace WSDocumentManager.Services
             }
             finally
             {
-                Thread.FreeNamedDataSlot("ContactId");
+                Thread.SetData(Thread.GetNamedDataSlot("ContactId"), null);
             }
 
             return replaceJsonString(result);

@@ -69,6 +69,10 @@ namespace WSDocumentManager.Services.Controllers
                 var file = DocumentController.FindChildFile(cont);
                 Checkin(token, file);
             }
+            catch (HttpResponseException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 throw new HttpResponseException(new HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError) { ReasonPhrase = e.Message });
