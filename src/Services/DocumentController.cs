@@ -560,8 +560,7 @@ namespace WSDocumentManager.Services
 
             try
             {
-                string strFilename = HttpContext.Current.Request.QueryString["filename"];
-                string strFileName = UtilCommon.GetValidFilename(strFilename, "file", false);
+                string strFileName = UtilCommon.GetValidFilename(HttpContext.Current.Request.QueryString["filename"], "file", false);
                 FileUpload oFile = new FileUpload();
                 ObjectSet container = new ObjectSet();
                 container.Id = id;
@@ -601,7 +600,7 @@ namespace WSDocumentManager.Services
             {
                 if (HttpContext.Current.Request.QueryString["documentID"] != null)
                 {
-                    int cID = int.Parse(HttpContext.Current.Request.QueryString["documentID"].ToString());
+                    int cID = int.Parse(HttpContext.Current.Request.QueryString["documentID"]);
 
                     string strToken = HttpContext.Current.Request.QueryString["token"];
                     cUID = int.Parse(SiteUserToken.GetUserID(strToken));
@@ -740,7 +739,7 @@ namespace WSDocumentManager.Services
 
             try
             {
-                int listID = int.Parse(HttpContext.Current.Request.QueryString["listId"].ToString());
+                int listID = int.Parse(HttpContext.Current.Request.QueryString["listId"]);
 
                 string token = HttpContext.Current.Request.QueryString["token"];
                 userId = int.Parse(SiteUserToken.GetUserID(HttpContext.Current.Request.QueryString["token"]));
@@ -888,7 +887,7 @@ namespace WSDocumentManager.Services
 
             try
             {
-                int listID = int.Parse(HttpContext.Current.Request.QueryString["listId"].ToString());
+                int listID = int.Parse(HttpContext.Current.Request.QueryString["listId"]);
 
                 string token = HttpContext.Current.Request.QueryString["token"];
                 userId = int.Parse(SiteUserToken.GetUserID(HttpContext.Current.Request.QueryString["token"]));
@@ -1001,7 +1000,7 @@ namespace WSDocumentManager.Services
                     }
                 }
 
-                if (values.Count > 0 && values.Count > 0)
+                if (values.Count > 0)
                 {
                     result = ConvertToJson(values);
                 }
