@@ -59,8 +59,7 @@ namespace WSDocumentManager
             string assyPath = Path.Combine(curAssDir, binDir + args.Name.Split(',')[0] + ".dll");
             if (!File.Exists(assyPath))
                 return null;
-            Assembly assy = System.Reflection.Assembly.LoadFrom(assyPath);
-            return assy;
+            return Assembly.LoadFrom(assyPath);
         }
         protected static string AssemblyDirectory()
         {

@@ -71,9 +71,7 @@ namespace WSDocumentManager
 		public static string GetUserID(string token)
 		{
 			// retrieve user ID by calling the udsp_WSDM_GetUserIdByToken stored procedure
-			string userID = GetUserIdByToken(token);
-			
-			return userID;
+			return GetUserIdByToken(token);
 		}
 		/// <summary>
 		/// Inserts the token.

@@ -17,8 +17,7 @@ namespace WSDocumentManager.Helpers
             request.GetRouteData().Values.TryGetValue("token", out routeToken);
             string token = routeToken as string ?? request.GetQueryNameValuePairs().FirstOrDefault(pair => pair.Key == "token").Value;
             int userId;
-            bool searchDocument = request.Headers.Referrer != null && Int32.TryParse(SiteUserToken.GetUserID(token), out userId);
-            return searchDocument;
+            return request.Headers.Referrer != null && Int32.TryParse(SiteUserToken.GetUserID(token), out userId);
         }
 
         public static bool IsAllowedToDoAction(string token, Renmenex.ContentUpdate.CUBusinessLogic.Action.ActionEnum action, int objId)
@@ -125,7 +124,7 @@ namespace WSDocumentManager.Helpers
         {
             if (file == null)
             {
-                DevLog.Write("Security", "RemoveActionsBasedOnCheckOutState", "", String.Format("Start RemoveActionsBasedOnCheckOutState with file null"));
+                DevLog.Write("Security", "RemoveActionsBasedOnCheckOutState", "", "Start RemoveActionsBasedOnCheckOutState with file null");
                 return;
             }
 
