@@ -93,12 +93,12 @@ namespace WSDocumentManager.Helpers
                         }
                         else
                         {
-                            string paramterName = content.Headers.ContentDisposition.Name.Trim(new char[] { '"' });
-                            if (!String.IsNullOrEmpty(paramterName))
+                            string parameterName = content.Headers.ContentDisposition.Name.Trim(new char[] { '"' });
+                            if (!String.IsNullOrEmpty(parameterName))
                             {
                                 httpPostedFile.Properties.Add(new HttpPostedFileProperty()
                                 {
-                                    Name = paramterName,
+                                    Name = parameterName,
                                     Value = Converter.ReadToEnd(stream)
                                 });
                             }
